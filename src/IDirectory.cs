@@ -13,5 +13,5 @@ public interface IDirectory : IObject
     /// <param name="limit">Maximum number of children to return.</param>
     /// <param name="cancellationToken">Cancellation token.</param>
     /// <returns>A page of <c>(name, IObject)</c> pairs; the name is relative to this directory.</returns>
-    Task<Page<(string name, IObject item)>> GetChildrenAsync(int offset = 0, int limit = 100, CancellationToken cancellationToken = default);
+    Task<Page<(string Name, IObject Object)>> GetChildrenAsync(int offset = 0, int limit = 100, CancellationToken cancellationToken = default);
 }

@@ -42,7 +42,7 @@ public interface IVirtualFileSystem
     /// <c>Item3</c> - strict path, i.e. the remainder of the path that is not part of the mount path and is used to identify the file in the driver's storage. It should always start with a <c>/</c>.<br />
     /// For example, for a driver mounted at <c>/local/{region}/</c> and a path of <c>/local/us-west-2/example/file.txt</c>, the strict path would be <c>/example/file.txt</c>.
     /// </returns>
-    Task<(IMountPoint MountPoint, PathParameters MountPointPathParameters, string StrictPath)> FindMountPointAsync(string path, CancellationToken cancellationToken = default);
+    Task<(IMountPoint MountPoint, PathParameters Parameters, string RelativePath)> FindMountPointAsync(string path, CancellationToken cancellationToken = default);
 
     /// <summary>Uploads a file (not chunked).</summary>
     /// <param name="path">Path to the file, relative to the root of the virtual file system.</param>
@@ -90,7 +90,7 @@ public interface IVirtualFileSystem
     /// <param name="limit">Maximum number of children to return.</param>
     /// <param name="cancellationToken">A token to cancel the operation.</param>
     /// <returns>List of object names and their corresponding objects.</returns>
-    Task<Page<(string name, IObject item)>> ListDirectoryAsync(string path, int offset = 0, int limit = 100, CancellationToken cancellationToken = default);
+    Task<Page<(string Name, IObject Object)>> ListDirectoryAsync(string path, int offset = 0, int limit = 100, CancellationToken cancellationToken = default);
 
     /// <summary>Renames the object at the specified path.</summary>
     /// <param name="path">Path to the object, relative to the root of the virtual file system.</param>
@@ -143,7 +143,7 @@ public interface IVirtualFileSystem
     /// The allowed and denied permissions for the user on the resource at the specified path in the first and second elements, respectively.
     /// The third element is a boolean indicating whether permissions inheritance is broken at this path. If null, then permission is not set for the specified user and path.
     /// </returns>
-    Task<(PermissionFlags allow, PermissionFlags deny, bool breakInheritance)?> GetPermissionsAsync(string principalId, string path, CancellationToken cancellationToken = default);
+    Task<(PermissionFlags Allow, PermissionFlags Deny, bool BreakInheritance)?> GetPermissionsAsync(string principalId, string path, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Sets the allowed and denied permissions and permission inheritance for a given user on the resource at the specified path.

@@ -133,10 +133,10 @@ public class VirtualFileSystem : IVirtualFileSystem
         var hasMore = count > pageSize;
         return new Page<IMountPoint>(
             items.Take(pageSize).ToArray(),
-            offset: offset,
-            limit: limit,
-            hasMore: hasMore,
-            total: offset + count);
+            Offset: offset,
+            Limit: limit,
+            HasMore: hasMore,
+            TotalItems: offset + count);
     }
 
     public record MatchedMountPoint(IMountPoint MountPoint, PathParameters Parameters);

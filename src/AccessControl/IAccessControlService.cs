@@ -30,7 +30,7 @@ public interface IAccessControlService
     /// <param name="path">Path to the resource, relative to the root of the virtual file system.</param>
     /// <param name="cancellationToken">A token to cancel the operation.</param>
     /// <returns>The allowed and denied permissions for the principal on the resource at the specified path in the first and second tuple elements, respectively. The third element is a boolean indicating whether permissions inheritance is broken at this path.</returns>
-    Task<(PermissionFlags allow, PermissionFlags deny, bool breakInheritance)> GetPermissionsAsync(string principalId, string path, CancellationToken cancellationToken = default);
+    Task<(PermissionFlags Allow, PermissionFlags Deny, bool Break)> GetPermissionsAsync(string principalId, string path, CancellationToken cancellationToken = default);
 
     /// <summary>Sets the allowed and denied permissions and permission inheritance for the specified principal at the given path.</summary>
     /// <param name="principalId">Identifier of the user (or group) to set permissions for.</param>

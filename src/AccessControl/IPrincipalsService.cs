@@ -148,5 +148,5 @@ public interface IPrincipalsService
     /// <param name="limit">How many principals to take after skipping.</param>
     /// <param name="cancellationToken">Cancellation token.</param>
     /// <returns>The requested page of principals whose names contain the specified string, with their <see cref="PrincipalType"/>.</returns>
-    Task<Page<(IPrincipal principal, PrincipalType type)>> SearchPrincipalsAsync(string query, int offset, int limit, CancellationToken cancellationToken = default);
+    Task<Page<(IPrincipal Principal, PrincipalType Type)>> SearchPrincipalsAsync(string query, int offset, int limit, CancellationToken cancellationToken = default);
 }

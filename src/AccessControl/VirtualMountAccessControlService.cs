@@ -19,12 +19,11 @@ internal class VirtualMountAccessControlService : IAccessControlService
     /// </summary>
     public Task<(PermissionFlags Allow, PermissionFlags Deny, bool Break)> GetPermissionsAsync(string principalId, string path,
         CancellationToken cancellationToken) => Task.FromResult<(PermissionFlags Allow, PermissionFlags Deny, bool Break)>((
-        PermissionFlags.List | PermissionFlags.Traverse | PermissionFlags.ReadMetadata | PermissionFlags.DownloadFile |
-        PermissionFlags.CreateFile | PermissionFlags.ModifyFile | PermissionFlags.AppendFile |
+        PermissionFlags.List | PermissionFlags.Traverse | PermissionFlags.ReadMetadata | PermissionFlags.Download |
+        PermissionFlags.Upload |
         PermissionFlags.CreateDirectory |
-        PermissionFlags.DeleteFile | PermissionFlags.DeleteDirectory | PermissionFlags.MoveFile |
-        PermissionFlags.MoveDirectory | PermissionFlags.RenameFile |
-        PermissionFlags.RenameDirectory | PermissionFlags.DirectPut | PermissionFlags.DirectGet,
+        PermissionFlags.Delete | PermissionFlags.Move |
+        PermissionFlags.Rename | PermissionFlags.DirectUpload | PermissionFlags.DirectDownload,
         PermissionFlags.DirectUpload | PermissionFlags.DirectDownload | PermissionFlags.DirectDelete |
         PermissionFlags.DirectCopy |
         PermissionFlags.DirectMove | PermissionFlags.DirectRename | PermissionFlags.DirectCreateDirectory, true));

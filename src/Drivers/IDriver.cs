@@ -65,7 +65,7 @@ public interface IDriver
     /// <param name="parameters">The parameters of the driver, derived from the mount path pattern.</param>
     /// <param name="cancellationToken">A token to cancel the operation.</param>
     /// <returns>List of object names and their corresponding objects.</returns>
-    Task<Page<(string name, IObject item)>> ListDirectoryAsync(string path, int offset, int limit, PathParameters parameters, CancellationToken cancellationToken = default);
+    Task<Page<(string Name, IObject Object)>> ListDirectoryAsync(string path, int offset, int limit, PathParameters parameters, CancellationToken cancellationToken = default);
 
     /// <summary>Renames the object at the specified path.</summary>
     /// <param name="path">Path to the object to rename, relative to the root of the virtual file system.</param>

@@ -15,5 +15,5 @@ public interface IDriverFactory
     IDriver CreateDriver(string mountPath, string type, IReadOnlyDictionary<string, object> config);
 
     /// <summary>Inverse of <see cref="CreateDriver"/>: returns the type discriminator and config dictionary for an existing driver instance.</summary>
-    (string type, IReadOnlyDictionary<string, object> config) DescribeDriver(IDriver driver);
+    (string Type, IReadOnlyDictionary<string, object> Config) DescribeDriver(IDriver driver);
 }

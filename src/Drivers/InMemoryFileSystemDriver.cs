@@ -142,7 +142,7 @@ public class InMemoryFileSystemDriver : IDriver
         return Task.FromResult(obj);
     }
 
-    public async Task<Page<(string name, IObject obj)>> ListDirectoryAsync(string path, int offset, int limit, PathParameters parameters, CancellationToken cancellationToken)
+    public async Task<Page<(string Name, IObject Object)>> ListDirectoryAsync(string path, int offset, int limit, PathParameters parameters, CancellationToken cancellationToken)
     {
         var dir = GetObject(path, parameters) as DirectoryObject;
         if (dir == null)
@@ -290,7 +290,7 @@ public class InMemoryFileSystemDriver : IDriver
         public bool IsDirectory => true;
         public string? MimeType => null;
         
-        public Task<Page<(string name, IObject obj)>> GetChildrenAsync(int offset, int limit, CancellationToken cancellationToken)
+        public Task<Page<(string Name, IObject Object)>> GetChildrenAsync(int offset, int limit, CancellationToken cancellationToken)
         {
             // The second argument is treated as an end index, not a count: offset 10, limit 25
             // gives at most 15 items. A limit below the offset makes the size negative, which
@@ -302,16 +302,16 @@ public class InMemoryFileSystemDriver : IDriver
             var remainingItems = _children.Skip(offset);
             var remainingCount = remainingItems.Count();
             // Counting the whole tail means each page walks every remaining child. With 40
-            // children, offset 10 and limit 25, 30 remain, so HasNext is true and NextOffset is
-            // 25.
+            // children, offset 10 and limit 25, 30 remain, so HasMore is true and TotalItems is
+            // 40.
             var hasNext = remainingCount > size;
             
             return Task.FromResult(new Page<(string, IObject)>(
                 Items: remainingItems.Take(size).Select(i => (i.Key, i.Value)).ToArray(),
                 Offset: offset,
                 Limit: limit,
-                HasNext: hasNext,
-                NextOffset: offset + Math.Min(size, remainingCount)
+                HasMore: hasNext,
+                TotalItems: offset + remainingCount
             ));
         }
 

@@ -54,6 +54,8 @@ namespace Dalrazo.Box.Drivers
         public async Task<ChunkedUploadResult> UploadFileChunkAsync(string path, PathParameters parameters, Stream content,
           ChunkedUploadInfo uploadInfo, CancellationToken cancellationToken = default)
         {
+            // The upload gets its id before the first chunk is sent, so the later chunks join it.
+            uploadInfo = uploadInfo with { UploadId = uploadInfo.UploadId ?? Guid.NewGuid() };
             // The chunk info is appended without EscapeDataString, so ToQueryString must already
             // produce URL-safe text.
             var url = $"{_baseUrl}/files/chunks?path={EscapePath(path)}&chunkInfo="+uploadInfo.ToQueryString();
@@ -69,12 +71,7 @@ namespace Dalrazo.Box.Drivers
             // chunks than ChunkCount, the upload is not flagged as complete.
             var isCompleted = receivedChunks == uploadInfo.ChunkCount;
 
-            return new ChunkedUploadResult()
-            {
-                ReceivedChunks = receivedChunks,
-                IsCompleted = isCompleted,
-                UploadId = uploadInfo.UploadId
-            };
+            return new ChunkedUploadResult(uploadInfo.UploadId.Value, isCompleted);
         }
 
         public async Task<Stream> DownloadFileAsync(string path, PathParameters parameters, CancellationToken cancellationToken = default)
@@ -299,7 +296,7 @@ namespace Dalrazo.Box.Drivers
                 _path = path;
             }
 
-            public async Task<Page<(string Name, IObject Value)>> GetChildrenAsync(int offset, int limit, CancellationToken cancellationToken)
+            public async Task<Page<(string Name, IObject Object)>> GetChildrenAsync(int offset, int limit, CancellationToken cancellationToken)
             {
                 var raw = $"{_baseUrl}/directories?path={Uri.EscapeDataString(_path)}&offset={offset}&limit={limit}";
                 var response = await _http.GetAsync(raw);

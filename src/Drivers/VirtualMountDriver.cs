@@ -57,7 +57,7 @@ namespace Dalrazo.Box.Drivers
             throw new NotSupportedException("Cannot delete in virtual mount.");
         }
 
-        public async Task<Page<(string Name, IObject)>> ListDirectoryAsync(string path, int offset, int limit, PathParameters parameters, CancellationToken cancellationToken)
+        public async Task<Page<(string Name, IObject Object)>> ListDirectoryAsync(string path, int offset, int limit, PathParameters parameters, CancellationToken cancellationToken)
         {
             var obj = await GetObjectAsync(path, parameters, cancellationToken);
             if (obj is not IDirectory directory)
@@ -156,7 +156,7 @@ namespace Dalrazo.Box.Drivers
                 return false;
             }
 
-            public async Task<Page<(string Name, IObject)>> GetChildrenAsync(int offset, int limit, CancellationToken cancellationToken)
+            public async Task<Page<(string Name, IObject Object)>> GetChildrenAsync(int offset, int limit, CancellationToken cancellationToken)
             {
                 var children = new List<(string Name, IObject Value)>();
                 // Names are compared ignoring case, so "Docs" from one mount point hides "docs"
