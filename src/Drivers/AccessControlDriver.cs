@@ -43,7 +43,7 @@ public class AccessControlDriver(
         ArgumentNullException.ThrowIfNull(path);
         string absolutePath = VirtualPath.Combine(_mountPath, path);
         string currentUserId = await _getCurrentUserIdAsync(cancellationToken);
-        string? parentPath = VirtualPath.GetDirectory(absolutePath);
+        string? parentPath = VirtualPath.GetDirectory(path);
         if (parentPath != null)
         {
             await CheckPermissionsAsync(currentUserId, parentPath!, PermissionFlags.Upload | PermissionFlags.Traverse, cancellationToken);
@@ -62,7 +62,7 @@ public class AccessControlDriver(
         ArgumentNullException.ThrowIfNull(path);
         string currentUserId = await _getCurrentUserIdAsync(cancellationToken);
         string absolutePath = VirtualPath.Combine(_mountPath, path);
-        string? parentPath = VirtualPath.GetDirectory(absolutePath);
+        string? parentPath = VirtualPath.GetDirectory(path);
         if (parentPath != null)
         {
             await CheckPermissionsAsync(currentUserId, parentPath!, PermissionFlags.Upload | PermissionFlags.Traverse, cancellationToken);
@@ -91,7 +91,7 @@ public class AccessControlDriver(
         ArgumentNullException.ThrowIfNull(path);
         string absolutePath = VirtualPath.Combine(_mountPath, path);
         string currentUserId = await _getCurrentUserIdAsync(cancellationToken);
-        string? parentPath = VirtualPath.GetDirectory(absolutePath);
+        string? parentPath = VirtualPath.GetDirectory(path);
         if (parentPath != null)
         {
             await CheckPermissionsAsync(currentUserId, parentPath!, PermissionFlags.Traverse, cancellationToken);
@@ -114,7 +114,14 @@ public class AccessControlDriver(
 
         IAccessControlService accessControlService = _accessControlServiceFactory.Create(_mountPath);
 
-        await accessControlService.RemovePermissionAsync(currentUserId, path, cancellationToken);
+        try
+        {
+            await accessControlService.RemovePermissionAsync(currentUserId, path, cancellationToken);
+        }
+        catch (InvalidOperationException)
+        {
+            // A user who holds no entry on this exact path has nothing to remove.
+        }
     }
 
     public async Task RenameObjectAsync(
