@@ -90,7 +90,7 @@ namespace Dalrazo.Box
                 bool hasAll = permissionsArray.Where(p => p.HasValue).All(p => p.Value.HasFlag(flag));
                 bool hasAny = permissionsArray.Where(p => p.HasValue).Any(p => p.Value.HasFlag(flag));
 
-                string? status = hasAll ? "all" : hasAny ? "some" : null;
+                string? status = hasAll && hasAny ? "all" : hasAny ? "some" : null;
                 if (status != null)
                 {
                     string key = GetEnumMemberValue(flag);

@@ -88,8 +88,13 @@ public class InMemoryFileSystemDriver : IDriver
 
         using var ms = new MemoryStream();
         await contentStream.CopyToAsync(ms);
-        
-        throw new NotSupportedException("Uploading files is not supported in InMemoryFileSystemDriver.");
+        ms.Position = 0;
+
+        // A file already under that name gets the new content; otherwise a new file is added.
+        if (parent.TryGet(name, out var existing) && existing is FileObject file)
+            await file.SetContentAsync(ms, cancellationToken);
+        else if (!parent.TryAdd(name, new FileObject(ms.ToArray(), Dalrazo.Box.MimeType.FromPath(name).ToString())))
+            throw new InvalidOperationException("A directory already exists with that name.");
     }
 
     public async Task<ChunkedUploadResult> UploadFileChunkAsync(string path, PathParameters parameters, Stream content, ChunkedUploadInfo uploadInfo, CancellationToken cancellationToken)
