@@ -38,8 +38,7 @@ namespace Dalrazo.Box.Drivers
         public async Task UploadFileAsync(string path, PathParameters parameters, Stream content,
          string checksum, CancellationToken cancellationToken = default)
         {
-            // Unlike the other operations, upload sends the caller's path unchanged and does not
-            // combine it with _root first.
+            path = VirtualPath.Combine(_root, path);
             var url = $"{_baseUrl}/files?path={EscapePath(path)}";
             using var multipart = new MultipartFormDataContent();
             // The multipart field must be named "file", and only the last path segment is sent as
@@ -56,6 +55,7 @@ namespace Dalrazo.Box.Drivers
         {
             // The upload gets its id before the first chunk is sent, so the later chunks join it.
             uploadInfo = uploadInfo with { UploadId = uploadInfo.UploadId ?? Guid.NewGuid() };
+            path = VirtualPath.Combine(_root, path);
             // The chunk info is appended without EscapeDataString, so ToQueryString must already
             // produce URL-safe text.
             var url = $"{_baseUrl}/files/chunks?path={EscapePath(path)}&chunkInfo="+uploadInfo.ToQueryString();
@@ -76,8 +76,8 @@ namespace Dalrazo.Box.Drivers
 
         public async Task<Stream> DownloadFileAsync(string path, PathParameters parameters, CancellationToken cancellationToken = default)
         {
-            // Every path except the upload path is resolved against _root before it is sent, so
-            // callers pass paths relative to the driver's root.
+            // Every path is resolved against _root before it is sent, so callers pass paths
+            // relative to the driver's root.
             path = VirtualPath.Combine(_root, path);
             var url = $"{_baseUrl}/files/download?path={EscapePath(path)}";
             // Use ResponseHeadersRead so we can stream the body efficiently.
