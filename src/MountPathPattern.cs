@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using Dalrazo.Box.Drivers;
 
 namespace Dalrazo.Box;
@@ -7,7 +6,7 @@ namespace Dalrazo.Box;
 /// A mount path whose segments are literals or parameters written "[name]", such as
 /// "/users/[userId]/docs". Literals are compared ordinally; a parameter takes any one segment.
 /// </summary>
-public partial class MountPathPattern
+public class MountPathPattern
 {
     private readonly string[] _segments;
 
@@ -66,12 +65,7 @@ public partial class MountPathPattern
         return new PathParameters(values);
     }
 
-    private static string? ParameterName(string segment)
-    {
-        var match = ParameterSegmentRegex().Match(segment);
-        return match.Success ? match.Groups[1].Value : null;
-    }
-
-    [GeneratedRegex(@"^\[(\w+)\]$")]
-    private static partial Regex ParameterSegmentRegex();
+    // The same "[name]" rule as the virtual parent folders use to list the mounts below them.
+    private static string? ParameterName(string segment) =>
+        VirtualMountDriver.DirectoryObject.IsParameterSegment(segment, out var name) ? name : null;
 }

@@ -144,7 +144,7 @@ namespace Dalrazo.Box.Drivers
             }
 
             //Check if a path segment is a parameter segment (e.g.: [userId])
-            private static bool IsParameterSegment(string segment, out string parameterName)
+            internal static bool IsParameterSegment(string segment, out string parameterName)
             {
                 var match = ParameterSegmentRegex().Match(segment);
                 if (match.Success)
