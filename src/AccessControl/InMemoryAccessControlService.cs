@@ -65,13 +65,16 @@ public class InMemoryAccessControlService(IPrincipalsService principalsService) 
 
     /// <summary>
     /// Walks from the path up through each parent to "/", taking at each level the principal's own
-    /// entry and those of its groups; a level with broken inheritance ends the walk after it. The
-    /// result is the union of their Allow less the union of their Deny.
+    /// entry and, for a user the principals service knows, those of its groups; a level with broken
+    /// inheritance ends the walk after it. The result is the union of their Allow less the union of
+    /// their Deny.
     /// </summary>
     public async Task<PermissionFlags> GetEffectivePermissionsAsync(string principalId, string path,
         CancellationToken cancellationToken)
     {
-        var groups = await _principalsService.GetUserGroupsAsync(principalId, cancellationToken);
+        var groups = await _principalsService.GetUserAsync(principalId, cancellationToken) is null
+            ? []
+            : await _principalsService.GetUserGroupsAsync(principalId, cancellationToken);
         var principalIds = groups.Select(group => group.Id).Prepend(principalId).ToArray();
 
         PermissionFlags allow = PermissionFlags.None, deny = PermissionFlags.None;

@@ -19,7 +19,8 @@ public static class RemoteBoxApp
         var app = WebApplication.CreateBuilder(args).Build();
         var data = app.Configuration["data"] ?? Directory.CreateTempSubdirectory("remotebox").FullName;
         var chunks = new ConcurrentDictionary<Guid, SortedDictionary<int, byte[]>>();
-        // Permissions are kept by the library's own service; each principal is its own user.
+        // Permissions are kept by the library's own service; with no users known, each principal id
+        // gets its own entries only.
         var principals = new InMemoryPrincipalsService();
         var permissions = new InMemoryAccessControlService(principals);
 
@@ -78,13 +79,6 @@ public static class RemoteBoxApp
             Directory.CreateDirectory(dest);
             foreach (var entry in Directory.EnumerateFileSystemEntries(source))
                 Copy(entry, Path.Combine(dest, Path.GetFileName(entry)));
-        }
-
-        async Task<string> EnsurePrincipalAsync(string principalId)
-        {
-            if (await principals.GetUserAsync(principalId, default) is null)
-                await principals.AddUserAsync(principalId, principalId, default);
-            return principalId;
         }
 
         void Paging(HttpResponse response, int total, int next)
@@ -185,7 +179,7 @@ public static class RemoteBoxApp
         app.MapPost("/permissions", async (PermissionRequest body) =>
         {
             foreach (var principalId in body.PrincipalId)
-                await permissions.SetPermissionAsync(await EnsurePrincipalAsync(principalId), body.Path,
+                await permissions.SetPermissionAsync(principalId, body.Path,
                     PermissionUtils.FromArray(body.Allow), PermissionUtils.FromArray(body.Deny), body.BreakInheritance, default);
             return Results.Ok();
         });
@@ -197,7 +191,7 @@ public static class RemoteBoxApp
         });
 
         app.MapGet("/permissions/effective", async (string principalId, string path) =>
-            (await permissions.GetEffectivePermissionsAsync(await EnsurePrincipalAsync(principalId), path, default)).ToArray());
+            (await permissions.GetEffectivePermissionsAsync(principalId, path, default)).ToArray());
 
         // The callers always list from "/", so every entry of the principal is in the listing.
         app.MapGet("/permissions/list", async (HttpResponse response, string principalId, int offset, int limit) =>

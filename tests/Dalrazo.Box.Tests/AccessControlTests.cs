@@ -110,6 +110,7 @@ public class AccessControlTests
         Assert.Equal(PermissionFlags.Traverse | PermissionFlags.List | PermissionFlags.CreateDirectory | Files & ~PermissionFlags.Download, effective);
         Assert.Equal(PermissionFlags.None, await _vfs.GetEffectivePermissionsAsync("ann@x", "/box/private/x"));
         Assert.Equal(PermissionFlags.Upload | PermissionFlags.Traverse, await _vfs.GetEffectivePermissionsAsync("bob@x", "/box/shared/f"));
+        Assert.Equal(PermissionFlags.Upload | PermissionFlags.Traverse, await _vfs.GetEffectivePermissionsAsync("staff", "/box/shared/f"));
         Assert.False(await _vfs.HasPermissionAsync("ann@x", "/box/docs/secret/s.txt", PermissionFlags.Download));
 
         await _vfs.RemovePermissionAsync("ann@x", "/box/docs/secret");

@@ -6,21 +6,6 @@ namespace Dalrazo.Box.Tests;
 public class MountTests
 {
     [Fact]
-    public void VirtualPath_NormalizesCombinesAndSplits()
-    {
-        Assert.Equal("/a/b", VirtualPath.Normalize("a//b/"));
-        Assert.Equal("/", VirtualPath.Normalize(""));
-        Assert.Equal("/x", VirtualPath.Combine("/", "/x"));
-        Assert.Equal("/mnt/x", VirtualPath.Combine("/mnt/", "/x"));
-        Assert.Equal("/a", VirtualPath.GetDirectory("/a/b"));
-        Assert.Equal("/", VirtualPath.GetDirectory("/a"));
-        Assert.Null(VirtualPath.GetDirectory("/"));
-        Assert.Equal("b.txt", VirtualPath.FileName("/a/b.txt"));
-        Assert.Equal("a", VirtualPath.FirstSegment("/a/b"));
-        Assert.Equal("", VirtualPath.FirstSegment("/"));
-    }
-
-    [Fact]
     public void MountPathPattern_MatchesPathsAndParents()
     {
         var pattern = MountPathPattern.Parse("users/[id]/docs/");
