@@ -399,14 +399,21 @@ public class VirtualFileSystem : IVirtualFileSystem
         else if (obj is IDirectory dir)
         {
             await destDriver.CreateDirectoryAsync(destPath, destParameters, cancellationToken);
-            // Only the first page of children, offsets 0 to 100, is read.
-            var page = await dir.GetChildrenAsync(0, 100);
-            foreach (var (childName, childObj) in page.Items)
+            // Children are read a page of 100 at a time until none are left; the limit is an end
+            // index.
+            Page<(string Name, IObject Object)> page;
+            var offset = 0;
+            do
             {
-                var childDestPath = VirtualPath.Combine(destPath, "/" + childName);
-                // Children reuse the destination parameters of the top-level target.
-                await CopyObjectToDriverAsync(childObj, destDriver, childDestPath, destParameters, cancellationToken);
-            }
+                page = await dir.GetChildrenAsync(offset, offset + 100, cancellationToken);
+                foreach (var (childName, childObj) in page.Items)
+                {
+                    var childDestPath = VirtualPath.Combine(destPath, "/" + childName);
+                    // Children reuse the destination parameters of the top-level target.
+                    await CopyObjectToDriverAsync(childObj, destDriver, childDestPath, destParameters, cancellationToken);
+                }
+                offset += page.Items.Length;
+            } while (page.HasMore);
         }
         else
         {

@@ -24,16 +24,19 @@ public class InMemoryPrincipalsService : IPrincipalsService
     
     public Task AddGroupAsync(string id, string name, CancellationToken cancellationToken)
     {
-        // This check and the TryAdd below are two separate steps, so a user added between them
-        // with the same id is not caught.
-        if (_users.ContainsKey(id))
-            throw new ConflictException($"ID '{id}' already exists as a user.");
+        // This check and the TryAdd below run under the lock that AddUserAsync takes too, so a
+        // user added between them with the same id is caught.
+        lock (_users)
+        {
+            if (_users.ContainsKey(id))
+                throw new ConflictException($"ID '{id}' already exists as a user.");
 
-        var group = new Group(id, name);
+            var group = new Group(id, name);
 
-        // TryAdd makes a duplicate group id fail without replacing the existing group.
-        if (!_groups.TryAdd(id, group))
-            throw new ConflictException($"Group ID '{group.Id}' already exists.");
+            // TryAdd makes a duplicate group id fail without replacing the existing group.
+            if (!_groups.TryAdd(id, group))
+                throw new ConflictException($"Group ID '{group.Id}' already exists.");
+        }
 
         return Task.CompletedTask;
     }
@@ -41,13 +44,15 @@ public class InMemoryPrincipalsService : IPrincipalsService
     public Task<string> AddUserAsync(string email, string name, CancellationToken cancellationToken)
     {
         // The email becomes the user id, so it must not clash with a group id.
-        if (_groups.ContainsKey(email))
-            throw new ConflictException($"'{email}' already exists as a group.");
-
         var user = new User(email, email, name);
+        lock (_users)
+        {
+            if (_groups.ContainsKey(email))
+                throw new ConflictException($"'{email}' already exists as a group.");
 
-        if (!_users.TryAdd(user.Id, user))
-            throw new ConflictException($"User ID '{user.Id}' already exists.");
+            if (!_users.TryAdd(user.Id, user))
+                throw new ConflictException($"User ID '{user.Id}' already exists.");
+        }
 
         // Initialize empty group membership list
         if (!_userGroups.ContainsKey(user.Id))
@@ -65,13 +70,16 @@ public class InMemoryPrincipalsService : IPrincipalsService
             throw new NotFoundException($"Group '{groupId}' does not exist.");
 
         // GetOrAdd covers a user whose membership entry is missing; the HashSet itself is not
-        // thread-safe, so concurrent adds for one user can race.
+        // thread-safe, so it is locked while it is checked and changed.
         var userGroupsSet = _userGroups.GetOrAdd(userId, _ => []);
         
-        if (userGroupsSet.Contains(groupId))
-            throw new ConflictException($"User '{userId}' is already in group '{groupId}'.");
+        lock (userGroupsSet)
+        {
+            if (userGroupsSet.Contains(groupId))
+                throw new ConflictException($"User '{userId}' is already in group '{groupId}'.");
             
-        userGroupsSet.Add(groupId);
+            userGroupsSet.Add(groupId);
+        }
         return Task.CompletedTask;
     }
 
@@ -80,10 +88,13 @@ public class InMemoryPrincipalsService : IPrincipalsService
         if (!_groups.ContainsKey(id))
             throw new NotFoundException($"Group '{id}' does not exist.");
 
-        // Only the group entry is removed; users' membership sets still hold its id, and listing
-        // their groups will then throw NotFoundException.
         if (!_groups.Remove(id, out _))
             throw new InvalidOperationException($"Failed to delete group '{id}'.");
+
+        // The group's id also leaves every member's set, so listing their groups still works.
+        foreach (var userGroupsSet in _userGroups.Values)
+            lock (userGroupsSet)
+                userGroupsSet.Remove(id);
             
         return Task.CompletedTask;
     }
@@ -198,10 +209,13 @@ public class InMemoryPrincipalsService : IPrincipalsService
         // Creates an empty set for a user without one, so the not-in-group check below applies.
         var userGroupsSet = _userGroups.GetOrAdd(userId, _ => []);
         
-        if (!userGroupsSet.Contains(groupId))
-            throw new NotFoundException($"User '{userId}' is not in group '{groupId}'.");
+        lock (userGroupsSet)
+        {
+            if (!userGroupsSet.Contains(groupId))
+                throw new NotFoundException($"User '{userId}' is not in group '{groupId}'.");
             
-        userGroupsSet.Remove(groupId);
+            userGroupsSet.Remove(groupId);
+        }
         return Task.CompletedTask;
     }
 

@@ -52,9 +52,9 @@ public class RemoteAccessControlService : IAccessControlService
     public async Task<Page<PermissionEntry>> ListPermissionsAsync(string principalId, int offset, int limit,
         CancellationToken cancellationToken)
     {
-        // Path is fixed to "/" and not combined with the root, unlike the other calls; offset and
-        // limit go to the server unchanged.
-        var requestUri = $"{_baseUrl}/permissions/list?principalId={EscapePath(principalId)}&path=/&offset={offset}&limit={limit}";
+        // The list is of the entries under the root, as in the other calls; offset and limit go
+        // to the server unchanged.
+        var requestUri = $"{_baseUrl}/permissions/list?principalId={EscapePath(principalId)}&path={EscapePath(VirtualPath.Combine(_root, "/"))}&offset={offset}&limit={limit}";
         
         var response = await _http.GetAsync(requestUri, cancellationToken);
         
@@ -92,7 +92,8 @@ public class RemoteAccessControlService : IAccessControlService
                 ..(assignments??[]).Select(assignment => new PermissionEntry
                 {
                     PrincipalId = assignment.PrincipalId,
-                    Path = assignment.Path,
+                    // Paths come back relative to the root, as callers pass them in.
+                    Path = "/" + string.Join('/', VirtualPath.SplitSegments(assignment.Path).Skip(VirtualPath.SplitSegments(_root).Length)),
                     Allow = PermissionUtils.FromArray(assignment.Allow),
                 })
             ], offset, limit, hasNext, count);

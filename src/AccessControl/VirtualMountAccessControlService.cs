@@ -31,11 +31,11 @@ internal class VirtualMountAccessControlService : IAccessControlService
     public Task<bool> HasPermissionAsync(string principalId, string path, PermissionFlags permission,
         CancellationToken cancellationToken)
     {
-        // True when any one of the requested flags is among these three, not all of them; these
-        // flags are not the same set as the effective permissions.
+        // True only when every requested flag is among these three; these flags are not the same
+        // set as the effective permissions.
         return Task.FromResult(
-            (permission & (PermissionFlags.Traverse | PermissionFlags.DirectList | PermissionFlags.DirectReadMetadata)) !=
-            0);
+            (permission & (PermissionFlags.Traverse | PermissionFlags.DirectList | PermissionFlags.DirectReadMetadata)) ==
+            permission);
     }
 
     /// <summary>

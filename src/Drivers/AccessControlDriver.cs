@@ -118,9 +118,10 @@ public class AccessControlDriver(
         {
             await accessControlService.RemovePermissionAsync(currentUserId, path, cancellationToken);
         }
-        catch (InvalidOperationException)
+        catch (Exception ex) when (ex is InvalidOperationException or NotSupportedException)
         {
-            // A user who holds no entry on this exact path has nothing to remove.
+            // A user who holds no entry on this exact path, or a service that keeps no entries it
+            // can remove, has nothing to remove.
         }
     }
 

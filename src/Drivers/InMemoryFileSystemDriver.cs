@@ -184,6 +184,9 @@ public class InMemoryFileSystemDriver : IDriver
         // both directories untouched.
         if (destParent.Contains(destName))
             throw new InvalidOperationException("Destination already contains an object with that name.");
+        // A folder moved into its own subtree would hang below itself and be lost.
+        if (VirtualPath.Normalize(destPath).StartsWith(VirtualPath.Normalize(sourcePath) + "/"))
+            throw new InvalidOperationException("Cannot move a directory into itself.");
 
         // Remove then add is not atomic; between the two calls the object is briefly absent from
         // both parents.

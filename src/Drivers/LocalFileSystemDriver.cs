@@ -90,9 +90,10 @@ public partial class LocalFileSystemDriver : IDriver
         var boundRoot = Path.GetFullPath(BindPathTemplate(parameters))
             .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         fullPath = Path.GetFullPath(fullPath);
-        // The comparison ignores case on every platform.
-        if (!fullPath.Equals(boundRoot, StringComparison.OrdinalIgnoreCase) &&
-            !fullPath.StartsWith(boundRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+        // The comparison is ordinal, so a sibling whose name differs from the root only in case
+        // is outside it.
+        if (!fullPath.Equals(boundRoot, StringComparison.Ordinal) &&
+            !fullPath.StartsWith(boundRoot + Path.DirectorySeparatorChar, StringComparison.Ordinal))
             throw new InvalidOperationException($"Access outside of root path is not allowed. Path: {fullPath}");
     }
 
@@ -164,17 +165,24 @@ public partial class LocalFileSystemDriver : IDriver
         // Padding the index to eight digits makes name order match numeric order. For example,
         // chunk_00000002 sorts before chunk_00000010.
         var tempPath = Path.Combine(tempDir, $"chunk_{uploadInfo.ChunkIndex:D8}");
-        using (var stream = _localFileSystemService.OpenFileStream(tempPath, FileMode.Create, FileAccess.Write,
+        // The chunk is written under a name of its own and given its chunk name once whole, so
+        // chunks that other requests are still writing are not counted below.
+        var partPath = Path.Combine(tempDir, $"part_{Guid.NewGuid():N}");
+        using (var stream = _localFileSystemService.OpenFileStream(partPath, FileMode.Create, FileAccess.Write,
                    FileShare.None))
         {
             await content.CopyToAsync(stream, cancellationToken);
         }
+        if (_localFileSystemService.FileExists(tempPath))
+            _localFileSystemService.DeleteFile(tempPath);
+        _localFileSystemService.MoveFile(partPath, tempPath);
 
         // The "chunk_*" pattern leaves out the timestamp file. The upload counts as complete when
         // the number of stored chunks equals ChunkCount. Re-sending the same index overwrites its
-        // file and does not add to the count.
+        // file and does not add to the count. Of the requests that count every chunk, only the one
+        // that creates the ".joining" file joins them.
         var chunkFiles = _localFileSystemService.GetFiles(tempDir, "chunk_*");
-        var done = chunkFiles.Length == uploadInfo.ChunkCount;
+        var done = chunkFiles.Length == uploadInfo.ChunkCount && TryClaimJoin();
         if (done)
         {
             // The chunks are joined in sorted name order, which is index order.
@@ -212,6 +220,21 @@ public partial class LocalFileSystemDriver : IDriver
         }
 
         return new ChunkedUploadResult(uploadId, done);
+
+        bool TryClaimJoin()
+        {
+            try
+            {
+                _localFileSystemService.OpenFileStream(Path.Combine(tempDir, ".joining"), FileMode.CreateNew,
+                    FileAccess.Write).Dispose();
+                return true;
+            }
+            catch (IOException)
+            {
+                // Another request joins the chunks, or has joined them and removed the folder.
+                return false;
+            }
+        }
     }
 
     public Task<Stream> DownloadFileAsync(string path, PathParameters parameters, CancellationToken cancellationToken)

@@ -82,9 +82,12 @@ namespace Dalrazo.Box.Drivers
             var url = $"{_baseUrl}/files/download?path={EscapePath(path)}";
             // Use ResponseHeadersRead so we can stream the body efficiently.
             var response = await _http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
+            // A failed response is disposed before it throws, so its connection is released.
+            if (!response.IsSuccessStatusCode)
+                response.Dispose();
             response.EnsureSuccessStatusCode();
-            // The response is not disposed here. The returned stream owns the connection, and the
-            // caller must dispose it to release that connection.
+            // A successful response is not disposed here. The returned stream owns the connection,
+            // and the caller must dispose it to release that connection.
             return await response.Content.ReadAsStreamAsync();
         }
 

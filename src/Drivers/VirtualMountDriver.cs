@@ -67,9 +67,8 @@ namespace Dalrazo.Box.Drivers
             // with limit 30 yields at most 20 items.
             int size = limit - offset;
 
-            // Only the first page of 100 children is fetched, so children beyond the hundredth are
-            // never listed, and the caller's token is not passed on.
-            var skipped = (await directory.GetChildrenAsync(0, 100, default)).Items.Skip(offset);
+            // Every child is fetched, with int.MaxValue as the end index, and paged here.
+            var skipped = (await directory.GetChildrenAsync(0, int.MaxValue, cancellationToken)).Items.Skip(offset);
             var count = skipped.Count();
 
             // TotalItems is offset plus the number remaining after offset; for example, 25
@@ -113,7 +112,7 @@ namespace Dalrazo.Box.Drivers
             foreach(var segment in segments)
             {
                 // Look for a child that matches the next segment
-                var (_, child) = (await currentDir.GetChildrenAsync(0, 100, cancellationToken)).Items.FirstOrDefault(c => c.Name == segment);
+                var (_, child) = (await currentDir.GetChildrenAsync(0, int.MaxValue, cancellationToken)).Items.FirstOrDefault(c => c.Name == segment);
 
                 // A missing segment and a segment that is a file both end up here, so every path
                 // that resolves names a directory and DownloadFileAsync on this driver never finds
@@ -159,9 +158,9 @@ namespace Dalrazo.Box.Drivers
             public async Task<Page<(string Name, IObject Object)>> GetChildrenAsync(int offset, int limit, CancellationToken cancellationToken)
             {
                 var children = new List<(string Name, IObject Value)>();
-                // Names are compared ignoring case, so "Docs" from one mount point hides "docs"
-                // from another, and the first one seen wins.
-                var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                // Names are compared ordinally, as the lookups of a path are, so "Docs" and "docs"
+                // are two folders; the first one seen of a name wins.
+                var seen = new HashSet<string>(StringComparer.Ordinal);
 
                 foreach (var mp in _mountPoints)
                 {
@@ -178,11 +177,11 @@ namespace Dalrazo.Box.Drivers
                                 // Use every discoverer that handles this name
                                 foreach (var (_, discoverer) in mp.ParameterDiscoverers)
                                 {
-                                    // offset and limit are passed to each discoverer and then
-                                    // applied again to the merged list below, so a later page can
-                                    // drop values. PathParameters.Empty is passed, so earlier
-                                    // parameter values in the path are not supplied.
-                                    var discovered = (await discoverer.DiscoverValuesAsync(paramName, _basePath, PathParameters.Empty, offset, limit, cancellationToken)).Items;
+                                    // Each discoverer gives all of its values, and offset and
+                                    // limit are applied once, to the merged list below.
+                                    // PathParameters.Empty is passed, so earlier parameter values
+                                    // in the path are not supplied.
+                                    var discovered = (await discoverer.DiscoverValuesAsync(paramName, _basePath, PathParameters.Empty, 0, int.MaxValue, cancellationToken)).Items;
                                     foreach (var val in discovered)
                                     {
                                         if (seen.Add(val))

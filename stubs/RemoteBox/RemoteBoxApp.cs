@@ -193,12 +193,15 @@ public static class RemoteBoxApp
         app.MapGet("/permissions/effective", async (string principalId, string path) =>
             (await permissions.GetEffectivePermissionsAsync(principalId, path, default)).ToArray());
 
-        // The callers always list from "/", so every entry of the principal is in the listing.
-        app.MapGet("/permissions/list", async (HttpResponse response, string principalId, int offset, int limit) =>
+        // Lists the principal's entries at or under path; limit is an end index, as in the library.
+        app.MapGet("/permissions/list", async (HttpResponse response, string principalId, string path, int offset, int limit) =>
         {
-            var page = await permissions.ListPermissionsAsync(principalId, offset, limit, default);
-            Paging(response, page.TotalItems, offset + page.Items.Length);
-            return page.Items.Select(entry => new { principalId = entry.PrincipalId, path = entry.Path, allow = entry.Allow.ToArray() });
+            var under = VirtualPath.Combine(path, "/").TrimEnd('/') + "/";
+            var entries = (await permissions.ListPermissionsAsync(principalId, 0, int.MaxValue, default)).Items
+                .Where(entry => (entry.Path + "/").StartsWith(under)).ToArray();
+            var page = entries.Skip(offset).Take(Math.Max(0, limit - offset)).ToArray();
+            Paging(response, entries.Length, offset + page.Length);
+            return page.Select(entry => new { principalId = entry.PrincipalId, path = entry.Path, allow = entry.Allow.ToArray() });
         });
 
         return app;

@@ -87,6 +87,9 @@ public class AccessControlTests
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => _vfs.RenameObjectAsync("/box/docs/b.txt", "x.txt"));
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => _vfs.DeleteObjectAsync("/box/docs/b.txt"));
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => _vfs.CreateDirectoryAsync("/box/shared/new"));
+        // The parent's Traverse comes from staff's entry on /shared, read relative to the mount.
+        await _vfs.SetPermissionAsync("bob@x", "/box/shared", PermissionFlags.CreateDirectory, PermissionFlags.None, false);
+        await _vfs.CreateDirectoryAsync("/box/shared/new");
 
         _currentUser = "ann@x";
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => _vfs.GetObjectMetadataAsync("/box/docs/b.txt"));
@@ -123,6 +126,7 @@ public class AccessControlTests
             await _vfs.GetEffectivePermissionsAsync("ann@x", "/v"));
         Assert.True((await _vfs.GetPermissionsAsync("ann@x", "/v"))!.Value.BreakInheritance);
         Assert.True(await _vfs.HasPermissionAsync("ann@x", "/v", PermissionFlags.Traverse));
+        Assert.False(await _vfs.HasPermissionAsync("ann@x", "/v", PermissionFlags.Traverse | PermissionFlags.Delete));
         await Assert.ThrowsAsync<NotSupportedException>(() =>
             _vfs.SetPermissionAsync("ann@x", "/v", PermissionFlags.Upload, PermissionFlags.None, false));
         Assert.Null(await _vfs.HasPermissionAsync("ann@x", "/v/mem", PermissionFlags.Traverse));

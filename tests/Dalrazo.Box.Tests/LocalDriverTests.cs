@@ -1,4 +1,6 @@
+using System.IO.Pipelines;
 using Dalrazo.Box.Drivers;
+using Dalrazo.Box.Drivers.Metadata;
 using Dalrazo.Box.Exceptions;
 
 namespace Dalrazo.Box.Tests;
@@ -74,6 +76,19 @@ public class LocalDriverTests
         Assert.Equal(first.UploadId, second.UploadId);
         Assert.Equal("aabbcc", await File.ReadAllTextAsync(Path.Combine(_root, "big.txt")));
         Assert.False(Directory.Exists(tempDir));
+
+        // A chunk still being written when the others are in is not counted, and is joined once whole.
+        var id = Guid.NewGuid();
+        var slow = new Pipe();
+        await slow.Writer.WriteAsync("x"u8.ToArray());
+        var writing = _vfs.UploadFileChunkAsync("/local/par.txt", slow.Reader.AsStream(), new ChunkedUploadInfo(id, 0, 2, null!, null!));
+        var uploadDir = Path.Combine(Path.GetTempPath(), "uploads", id.ToString());
+        Assert.True(SpinWait.SpinUntil(() => Directory.Exists(uploadDir) && Directory.GetFiles(uploadDir).Length == 2, 10000));
+        Assert.False((await _vfs.UploadFileChunkAsync("/local/par.txt", Helpers.Text("y"), new ChunkedUploadInfo(id, 1, 2, null!, null!))).Done);
+        await slow.Writer.WriteAsync("x"u8.ToArray());
+        await slow.Writer.CompleteAsync();
+        Assert.True((await writing).Done);
+        Assert.Equal("xxy", await File.ReadAllTextAsync(Path.Combine(_root, "par.txt")));
     }
 
     [Fact]
@@ -93,6 +108,14 @@ public class LocalDriverTests
         _vfs.MountDriver(new InMemoryFileSystemDriver(), "/v/mem");
         var folder = await (await _vfs.GetObjectMetadataAsync("/v")).GetAllMetadataValuesAsync();
         Assert.Equal(true, folder["isReadOnly"]);
+        Assert.True(await (await _vfs.GetObjectMetadataAsync("/v")).GetMetadataValueAsync<bool>("isReadOnly"));
         await Assert.ThrowsAsync<NotSupportedException>(() => _vfs.GetObjectMetadataAsync("/v/mem"));
+
+        IMetadataService memory = new InMemoryFileSystemMetadataService();
+        await (await memory.GetObjectMetadataAsync("/a.txt")).SetMetadataValueAsync("tag", "x");
+        var stored = await memory.GetObjectMetadataAsync("/a.txt");
+        Assert.Equal("x", await stored.GetMetadataValueAsync("tag"));
+        await stored.ClearMetadataAsync();
+        Assert.Empty(await (await memory.GetObjectMetadataAsync("/a.txt")).GetAllMetadataValuesAsync());
     }
 }

@@ -29,6 +29,7 @@ public class MemoryAndCrossMountTests
 
         await _vfs.RenameObjectAsync("/mem/a.txt", "b.txt");
         await _vfs.MoveObjectAsync("/mem/b.txt", "/mem/d/b.txt");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _vfs.MoveObjectAsync("/mem/d", "/mem/d/inner"));
         await _vfs.CopyObjectAsync("/mem/d", "/mem/e");
         await _vfs.CopyObjectAsync("/mem/e/b.txt", "/mem/c.txt");
         Assert.Equal(["b.txt"], await _vfs.NamesAsync("/mem/e"));
@@ -61,6 +62,12 @@ public class MemoryAndCrossMountTests
         await _vfs.MoveObjectAsync("/local/dir", "/mem/moved");
         Assert.Equal("b", await Helpers.ReadAsync(await _vfs.DownloadFileAsync("/mem/moved/b.txt")));
         Assert.DoesNotContain("dir", await _vfs.NamesAsync("/local"));
+
+        // A folder of more than a page of children moves whole.
+        for (var i = 0; i < 101; i++)
+            await _vfs.UploadFileAsync($"/local/many/{i}.txt", Helpers.Text("m"), null!);
+        await _vfs.MoveObjectAsync("/local/many", "/mem/moved/many");
+        Assert.Equal(101, (await _vfs.ListDirectoryAsync("/mem/moved/many", 0, 200)).TotalItems);
 
         // A whole mount moves child by child.
         await _vfs.MoveObjectAsync("/mem", "/local/all");

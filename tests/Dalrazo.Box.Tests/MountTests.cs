@@ -98,5 +98,12 @@ public class MountTests
         // A value the discoverer refuses is no folder.
         await Assert.ThrowsAsync<NotFoundException>(() => vfs.NamesAsync("/users/carol"));
         await Assert.ThrowsAsync<NotSupportedException>(() => vfs.CreateDirectoryAsync("/users"));
+
+        // A later page holds each discovered value once, past the hundredth too.
+        var users = Assert.IsAssignableFrom<IDirectory>(await vfs.GetObjectAsync("/users"));
+        Assert.Equal(["bob", "shared"], (await users.GetChildrenAsync(1, 3)).Items.Select(item => item.Name));
+        vfs.MountDriver(new LocalFileSystemDriver(Path.Combine(Helpers.TempDir(), "[user]"), new LocalFileSystemService()),
+            "/many/[user]", new ListDiscoverer(Enumerable.Range(0, 101).Select(i => "u" + i).ToArray()));
+        Assert.Equal(["u100"], (await vfs.ListDirectoryAsync("/many", 100, 200)).Items.Select(item => item.Name));
     }
 }

@@ -39,8 +39,10 @@ public class PrincipalsAndPermissionNamesTests
         var found = await principals.SearchPrincipalsAsync("staff,bob@x,none", 0, 10);
         Assert.Equal([PrincipalType.Group, PrincipalType.User], found.Items.Select(item => item.Type));
 
+        await principals.AddUserToGroupAsync("bob@x", "admins");
         await principals.DeleteGroupAsync("admins");
         await Assert.ThrowsAsync<NotFoundException>(() => principals.GetGroupAsync("admins"));
+        Assert.Empty(await principals.GetUserGroupsAsync("bob@x"));
         await principals.DeleteUserAsync("bob@x");
         Assert.Null(await principals.GetUserAsync("bob@x"));
         await Assert.ThrowsAsync<NotFoundException>(() => principals.DeleteUserAsync("bob@x"));

@@ -87,6 +87,7 @@ public class RemoteTests(RemoteBoxFixture remoteBox) : IClassFixture<RemoteBoxFi
         var direct = await service.GetObjectMetadataAsync("/chunks/c.txt");
         var values = await direct.GetAllMetadataValuesAsync();
         Assert.Equal("6", values["size"].ToString());
+        Assert.Equal(6L, await direct.GetMetadataValueAsync<long>("size"));
         await Assert.ThrowsAsync<HttpRequestException>(() => service.GetObjectMetadataAsync("/none"));
     }
 
@@ -106,10 +107,28 @@ public class RemoteTests(RemoteBoxFixture remoteBox) : IClassFixture<RemoteBoxFi
         Assert.True(await vfs.HasPermissionAsync("ann", "/remote/docs/x", PermissionFlags.Traverse));
         Assert.False(await vfs.HasPermissionAsync("ann", "/remote/docs/x", PermissionFlags.Download));
 
+        // An entry under another root is not listed, and paths are relative to this one.
+        await Mount("/other").SetPermissionAsync("ann", "/remote", PermissionFlags.List, PermissionFlags.None, false);
         var page = (await vfs.ListPermissionsAsync("ann", "/remote", 0, 2))!;
-        Assert.Equal(["/perm", "/perm/docs"], page.Items.Select(entry => entry.Path));
+        Assert.Equal(["/", "/docs"], page.Items.Select(entry => entry.Path));
         Assert.Equal((true, 3), (page.HasMore, page.TotalItems));
         Assert.Equal(PermissionFlags.Copy, (await vfs.ListPermissionsAsync("ann", "/remote", 2, 4))!.Items.Single().Allow);
         await Assert.ThrowsAsync<NotSupportedException>(() => vfs.RemovePermissionAsync("ann", "/remote/docs"));
+
+        // Behind access control, a delete goes through though this service removes no entries.
+        var remote = vfs.GetMountPoint("/remote").Driver;
+        IVirtualFileSystem guarded = new VirtualFileSystem();
+        guarded.MountDriver(new AccessControlDriver("/remote", remote, new SameServiceFactory(remote.GetAccessControlService()),
+            _ => Task.FromResult("ann")), "/remote");
+        await vfs.UploadFileAsync("/remote/gone.txt", Helpers.Text("g"), null!);
+        await vfs.SetPermissionAsync("ann", "/remote/gone.txt", PermissionFlags.Delete, PermissionFlags.None, false);
+        await guarded.DeleteObjectAsync("/remote/gone.txt");
+        Assert.DoesNotContain("gone.txt", await vfs.NamesAsync("/remote"));
     }
+}
+
+/// <summary>A host's factory that gives every mount the one service it was handed.</summary>
+public class SameServiceFactory(IAccessControlService service) : IAccessControlServiceFactory
+{
+    public IAccessControlService Create(string mountPath) => service;
 }

@@ -37,9 +37,8 @@ public class AccessControlDriverFactoryEntry : IDriverFactoryEntry
         var innerDriver = innerDict["driver"]?.ToString()
             ?? throw new InvalidOperationException("Missing inner driver");
 
-        // A missing "config" key also throws; a non-object value falls back to an empty
-        // configuration.
-        var innerConfig = innerDict["config"] is JsonElement innerDriverConfig
+        // A missing "config" key or a non-object value falls back to an empty configuration.
+        var innerConfig = innerDict.GetValueOrDefault("config") is JsonElement innerDriverConfig
             ? JsonSerializer.Deserialize<Dictionary<string, object>>(innerDriverConfig.GetRawText())
             : new Dictionary<string, object>();
 

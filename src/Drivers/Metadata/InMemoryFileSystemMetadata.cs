@@ -16,7 +16,7 @@ internal class InMemoryFileSystemMetadata : IMetadata
 	/// </summary>
 	/// <param name="path">The absolute path of the object.</param>
 	/// <param name="values">
-	/// A dictionary containing metadata key-value pairs for objects, keyed by their path.
+	/// A dictionary containing the object's metadata key-value pairs.
 	/// </param>
 	public InMemoryFileSystemMetadata(
 		string path,
@@ -84,7 +84,6 @@ internal class InMemoryFileSystemMetadata : IMetadata
 	public async Task ClearMetadataAsync(
 		CancellationToken cancellationToken)
 	{
-		// Removes only the entry whose key equals this object's path; other keys stay.
-		_values.Remove(_path);
+		_values.Clear();
 	}
 }

@@ -8,11 +8,11 @@ namespace Dalrazo.Box.Drivers.Metadata
 
         public async Task<IMetadata> GetObjectMetadataAsync(string path, CancellationToken cancellationToken)
         {
-            // An unknown path yields an empty metadata set instead of an error.
-            _store.TryGetValue(path, out var values);
-            // The empty dictionary is not put into _store, so values written to an unknown path
-            // are not kept by this service.
-            return new InMemoryFileSystemMetadata(path, values ?? new Dictionary<string, object>());
+            // An unknown path yields an empty metadata set instead of an error. The set is put into
+            // _store, so values written to it are read back on the next call.
+            if (!_store.TryGetValue(path, out var values))
+                _store[path] = values = new Dictionary<string, object>();
+            return new InMemoryFileSystemMetadata(path, values);
         }
     }
 }

@@ -43,7 +43,7 @@ public class RemoteFileSystemMetadataService : IMetadataService
 
     /// <summary>
     /// Values come from System.Text.Json with object as target, so they are JsonElement instances;
-    /// typed reads of, say, bool or DateTime will not match and return default.
+    /// typed reads of, say, bool or DateTime go through ConfigUtils, which converts them.
     /// </summary>
     private class RemoteMetadata : IMetadata
     {
@@ -73,9 +73,7 @@ public class RemoteFileSystemMetadataService : IMetadataService
             string key,
             CancellationToken cancellationToken)
         {
-            _values.TryGetValue(key, out var value);
-
-            if (value is TValue typedValue)
+            if (ConfigUtils.TryGetValue<TValue>(_values, key, out var typedValue))
                 return Task.FromResult<TValue?>(typedValue);
 
             return Task.FromResult<TValue?>(default);

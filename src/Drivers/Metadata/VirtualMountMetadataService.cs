@@ -38,7 +38,7 @@ internal class VirtualMountMetadataService : IMetadataService
         public static readonly Metadata Default = new Metadata();
 
         /// <summary>
-        /// Only listing exposes "isReadOnly"; single-key reads always return null or default.
+        /// Listing and single-key reads both give "isReadOnly"; other keys read as null or default.
         /// </summary>
         private static readonly IReadOnlyDictionary<string, object> values = new Dictionary<string, object>
         {
@@ -61,12 +61,12 @@ internal class VirtualMountMetadataService : IMetadataService
 
         public Task<object?> GetMetadataValueAsync(string key, CancellationToken cancellationToken)
         {
-            return Task.FromResult<object?>(null);
+            return Task.FromResult(values.GetValueOrDefault(key));
         }
 
         public Task<TValue?> GetMetadataValueAsync<TValue>(string key, CancellationToken cancellationToken)
         {
-            return Task.FromResult<TValue?>(default);
+            return Task.FromResult(values.GetValueOrDefault(key) is TValue value ? value : default);
         }
 
         public Task RemoveMetadataAsync(string key, CancellationToken cancellationToken)
