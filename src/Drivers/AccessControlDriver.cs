@@ -8,12 +8,12 @@ namespace Dalrazo.Box.Drivers;
 public class AccessControlDriver(
     string mountPath,
     IDriver inner,
-    IAccessControlServiceFactory accessControlFactoryService,
+    IAccessControlServiceFactory accessControlServiceFactory,
     GetCurrentUserIdAsync getCurrentUserIdAsync) : IDriver
 {
     private readonly string _mountPath = mountPath;
     private readonly IDriver _inner = inner;
-    private readonly IAccessControlServiceFactory _accessControlServiceFactory = accessControlFactoryService;
+    private readonly IAccessControlServiceFactory _accessControlServiceFactory = accessControlServiceFactory;
     private readonly GetCurrentUserIdAsync _getCurrentUserIdAsync = getCurrentUserIdAsync;
 
     public IDriver InnerDriver => _inner;
@@ -24,7 +24,7 @@ public class AccessControlDriver(
         PermissionFlags requiredPermissions,
         CancellationToken cancellationToken = default)
     {
-        PermissionFlags permission = await _accessControlServiceFactory.Create(_mountPath).GetEffectivePermissionsAsync(currentUserId!, path, cancellationToken);
+        PermissionFlags permission = await _accessControlServiceFactory.Create(_mountPath).GetEffectivePermissionsAsync(currentUserId, path, cancellationToken);
 
         if ((permission & requiredPermissions) != requiredPermissions)
         {
@@ -41,12 +41,11 @@ public class AccessControlDriver(
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(path);
-        string absolutePath = VirtualPath.Combine(_mountPath, path);
         string currentUserId = await _getCurrentUserIdAsync(cancellationToken);
         string? parentPath = VirtualPath.GetDirectory(path);
         if (parentPath != null)
         {
-            await CheckPermissionsAsync(currentUserId, parentPath!, PermissionFlags.Upload | PermissionFlags.Traverse, cancellationToken);
+            await CheckPermissionsAsync(currentUserId, parentPath, PermissionFlags.Upload | PermissionFlags.Traverse, cancellationToken);
         }
 
         await _inner.UploadFileAsync(path, parameters, content, checksum, cancellationToken);
@@ -61,11 +60,10 @@ public class AccessControlDriver(
     {
         ArgumentNullException.ThrowIfNull(path);
         string currentUserId = await _getCurrentUserIdAsync(cancellationToken);
-        string absolutePath = VirtualPath.Combine(_mountPath, path);
         string? parentPath = VirtualPath.GetDirectory(path);
         if (parentPath != null)
         {
-            await CheckPermissionsAsync(currentUserId, parentPath!, PermissionFlags.Upload | PermissionFlags.Traverse, cancellationToken);
+            await CheckPermissionsAsync(currentUserId, parentPath, PermissionFlags.Upload | PermissionFlags.Traverse, cancellationToken);
         }
 
         return await _inner.UploadFileChunkAsync(path, parameters, content, uploadInfo, cancellationToken);
@@ -77,7 +75,6 @@ public class AccessControlDriver(
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(path);
-        string absolutePath = VirtualPath.Combine(_mountPath, path);
         string currentUserId = await _getCurrentUserIdAsync(cancellationToken);
         await CheckPermissionsAsync(currentUserId, path, PermissionFlags.Download | PermissionFlags.Traverse, cancellationToken);
         return await _inner.DownloadFileAsync(path, parameters, cancellationToken);
@@ -89,12 +86,11 @@ public class AccessControlDriver(
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(path);
-        string absolutePath = VirtualPath.Combine(_mountPath, path);
         string currentUserId = await _getCurrentUserIdAsync(cancellationToken);
         string? parentPath = VirtualPath.GetDirectory(path);
         if (parentPath != null)
         {
-            await CheckPermissionsAsync(currentUserId, parentPath!, PermissionFlags.Traverse, cancellationToken);
+            await CheckPermissionsAsync(currentUserId, parentPath, PermissionFlags.Traverse, cancellationToken);
         }
 
         await CheckPermissionsAsync(currentUserId, path, PermissionFlags.CreateDirectory, cancellationToken);
@@ -176,13 +172,10 @@ public class AccessControlDriver(
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(path);
-        string absolutePath = VirtualPath.Combine(_mountPath, path);
 
         string currentUserId = await _getCurrentUserIdAsync(cancellationToken);
         await CheckPermissionsAsync(currentUserId, path, PermissionFlags.Traverse, cancellationToken);
-        IObject obj = await _inner.GetObjectAsync(path, parameters, cancellationToken);
-
-        return obj;
+        return await _inner.GetObjectAsync(path, parameters, cancellationToken);
     }
 
     public async Task<Page<(string Name, IObject Object)>> ListDirectoryAsync(
