@@ -175,15 +175,15 @@ public class VirtualFileSystem : IVirtualFileSystem
         {
             if (mountPoint.PathPattern.TryMatch(path, out var parameters, out var relativePath))
             {
-                var isExact =  mountPoint.MountPath == path;
-                if (!isExact)
+                var isMatch =  mountPoint.MountPath == path;
+                if (!isMatch)
                 {
                     // When the path is not literally the mount path, every captured parameter must
                     // pass its discoverer's check. A parameter with no registered discoverer is
                     // not checked.
-                    isExact = await ParametersAreValidAsync(mountPoint, parameters!, path, cancellationToken);
+                    isMatch = await ParametersAreValidAsync(mountPoint, parameters!, path, cancellationToken);
                 }
-                if (isExact)
+                if (isMatch)
                 {
                     // A candidate is added only if none exists yet or its pattern has the same
                     // segment count as the first candidate. So two matches of equal depth become
@@ -200,8 +200,7 @@ public class VirtualFileSystem : IVirtualFileSystem
             case 0:
                 break;
             case 1:
-                var result = candidates[0];
-                return result;
+                return candidates[0];
             default:
                 // Two or more accepted matches are treated as a configuration conflict, not a
                 // choice.
@@ -222,7 +221,7 @@ public class VirtualFileSystem : IVirtualFileSystem
         if (subMountInfos.Count > 0)
         {
             // Synthesize a driver object that the user can list the virtual directory
-            var subMounts = subMountInfos.Select(by => by.MountPoint).ToArray();
+            var subMounts = subMountInfos.Select(info => info.MountPoint).ToArray();
             var virtualMountDriver = new VirtualMountDriver(new VirtualMountDriver.DirectoryObject(path, subMounts));
             // The synthetic mount uses the first sub-mount's matched parent path, and its relative
             // path is always "/". Callers therefore see the virtual directory as the root of a
@@ -236,7 +235,7 @@ public class VirtualFileSystem : IVirtualFileSystem
         async Task<string?> TryMatchIfSubMountAsync(
             string candidatePath, 
             IMountPoint mountPoint, 
-            CancellationToken cancelationToken)
+            CancellationToken cancellationToken)
         {
             if (!mountPoint.PathPattern.TryMatchParent(
                     candidatePath, out var virtualMountPath, out var parameters, out var relativePath))
