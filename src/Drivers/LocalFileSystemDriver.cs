@@ -154,7 +154,7 @@ public partial class LocalFileSystemDriver : IDriver
         // chunks to add to the same folder.
         var uploadId = uploadInfo.UploadId ?? Guid.NewGuid();
         var baseDir = Path.Combine(Path.GetTempPath(), BaseTempDir);
-        var tempDir = Path.Combine(Path.GetTempPath(), baseDir, uploadId.ToString());
+        var tempDir = Path.Combine(baseDir, uploadId.ToString());
         _localFileSystemService.CreateDirectory(tempDir);
 
         // The ISO 8601 round-trip timestamp is rewritten on every chunk.
@@ -318,9 +318,9 @@ public partial class LocalFileSystemDriver : IDriver
         var targetEntries = ListDirectory(path, parameters, cancellationToken)
             .Skip(offset);
         var targetEntriesCount = targetEntries.Count();
-        var done = targetEntriesCount > pageSize;
+        var hasMore = targetEntriesCount > pageSize;
         return Task.FromResult(new Page<(string Name, IObject Object)>(
-            targetEntries.Take(pageSize).ToArray(), offset, limit, done, offset + targetEntriesCount
+            targetEntries.Take(pageSize).ToArray(), offset, limit, hasMore, offset + targetEntriesCount
         ));
     }
 
@@ -350,14 +350,14 @@ public partial class LocalFileSystemDriver : IDriver
         }
 
         // Folders come before files. Within each group, order follows the file system enumeration.
-        var entries = directories.Select(m =>
-                (_localFileSystemService.GetDirectoryInfo(m).Name,
-                    (IObject)new DirectoryObject(_localFileSystemService, m)))
-            .Concat(files.Select(o =>
+        var entries = directories.Select(directoryPath =>
+                (_localFileSystemService.GetDirectoryInfo(directoryPath).Name,
+                    (IObject)new DirectoryObject(_localFileSystemService, directoryPath)))
+            .Concat(files.Select(filePath =>
             {
-                var fileName = _localFileSystemService.GetFileInfo(o).Name;
-                var mimeType = Dalrazo.Box.MimeType.FromPath(o).ToString();
-                return (fileName, (IObject)new FileObject(_localFileSystemService, o, mimeType));
+                var fileName = _localFileSystemService.GetFileInfo(filePath).Name;
+                var mimeType = Dalrazo.Box.MimeType.FromPath(filePath).ToString();
+                return (fileName, (IObject)new FileObject(_localFileSystemService, filePath, mimeType));
             }));
 
         return entries;
@@ -520,7 +520,7 @@ public partial class LocalFileSystemDriver : IDriver
             // by Take.
             var objectsAtTarget = _localFileSystemService.EnumerateDirectories(_directoryPath)
                 .Select(path => (Name: _localFileSystemService.GetDirectoryInfo(path).Name,
-                    Object: (IObject)new DirectoryObject(_localFileSystemService, path) as IObject))
+                    Object: (IObject)new DirectoryObject(_localFileSystemService, path)))
                 .Concat(_localFileSystemService.EnumerateFiles(_directoryPath).Select(path =>
                 {
                     var fileName = _localFileSystemService.GetFileInfo(path).Name;
@@ -530,10 +530,10 @@ public partial class LocalFileSystemDriver : IDriver
                 .Skip(offset);
 
             var targetEntriesCount = objectsAtTarget.Count();
-            var done = targetEntriesCount > pageSize;
+            var hasMore = targetEntriesCount > pageSize;
 
             return Task.FromResult(new Page<(string Name, IObject Object)>(objectsAtTarget.Take(pageSize).ToArray(),
-                offset, limit, done, offset + targetEntriesCount));
+                offset, limit, hasMore, offset + targetEntriesCount));
         }
     }
 }
