@@ -35,18 +35,14 @@ public class RemoteAccessControlService : IAccessControlService
         
         // A null JSON body is passed on to FromArray as is.
         var result = await _http.GetFromJsonAsync<string[]>(requestUri, cancellationToken);
-        var permissions = PermissionUtils.FromArray(result);
-
-        return permissions;
+        return PermissionUtils.FromArray(result);
     }
 
     public async Task<bool> HasPermissionAsync(string principalId, string path, PermissionFlags permission,
         CancellationToken cancellationToken)
     {
-        var permissions = await this.GetEffectivePermissionsAsync(principalId, path, cancellationToken);
-        var hasPermission = permissions.HasFlag(permission);
-        
-        return hasPermission;
+        var permissions = await GetEffectivePermissionsAsync(principalId, path, cancellationToken);
+        return permissions.HasFlag(permission);
     }
 
     public async Task<Page<PermissionEntry>> ListPermissionsAsync(string principalId, int offset, int limit,
@@ -81,12 +77,11 @@ public class RemoteAccessControlService : IAccessControlService
         // A missing or non-numeric total header fails the whole call.
         if (response.Headers.TryGetValues("X-Total-Items", out var totalItems))
         {
-            if(!int.TryParse(totalItems.FirstOrDefault(), out var t))
+            if(!int.TryParse(totalItems.FirstOrDefault(), out var count))
             {
                 throw new Exception("Invalid page count");
             }
 
-            int count = t;
             // Deny and Break are not in the list response, so they stay at defaults.
             return new Page<PermissionEntry>([
                 ..(assignments??[]).Select(assignment => new PermissionEntry
@@ -115,7 +110,7 @@ public class RemoteAccessControlService : IAccessControlService
         path = VirtualPath.Combine(_root, path);
         var requestUri = $"{_baseUrl}/permissions";
         // The principal id is sent as a one-element array, as the endpoint takes a list.
-        var body = new { principalId = new[] { principalId }, path, allow = PermissionUtils.ToArray(allow), deny = PermissionUtils.ToArray(deny), breakInheritance = breakInheritance };
+        var body = new { principalId = new[] { principalId }, path, allow = PermissionUtils.ToArray(allow), deny = PermissionUtils.ToArray(deny), breakInheritance };
         var response = await _http.PostAsJsonAsync(requestUri, body, cancellationToken);
         
         response.EnsureSuccessStatusCode();
