@@ -135,7 +135,7 @@ public class InMemoryFileSystemDriver : IDriver
     {
         var (parent, name) = ResolveParentDirectory(path);
         // Removing a directory drops its whole subtree in one step, with no emptiness check.
-        if (!parent.TryRemove(name, out var removed))
+        if (!parent.TryRemove(name, out _))
             throw new KeyNotFoundException("Object not found to delete.");
 
         await Task.CompletedTask;
@@ -143,8 +143,7 @@ public class InMemoryFileSystemDriver : IDriver
 
     public Task<IObject> GetObjectAsync(string path, PathParameters parameters, CancellationToken cancellationToken)
     {
-        var obj = GetObject(path, parameters);
-        return Task.FromResult(obj);
+        return Task.FromResult(GetObject(path, parameters));
     }
 
     public async Task<Page<(string Name, IObject Object)>> ListDirectoryAsync(string path, int offset, int limit, PathParameters parameters, CancellationToken cancellationToken)
@@ -153,8 +152,7 @@ public class InMemoryFileSystemDriver : IDriver
         if (dir == null)
             throw new InvalidOperationException("Path is not a directory.");
 
-        var page = await dir.GetChildrenAsync(offset, limit, cancellationToken);
-        return page;
+        return await dir.GetChildrenAsync(offset, limit, cancellationToken);
     }
 
     public async Task RenameObjectAsync(string path, string newName, PathParameters parameters, CancellationToken cancellationToken)
@@ -208,7 +206,7 @@ public class InMemoryFileSystemDriver : IDriver
     {
         // Source lookup walks from the root; an empty path resolves to the root itself, so the
         // whole tree can be copied.
-        var sourceObj = GetObject(sourcePath, destParameters);
+        var sourceObj = GetObject(sourcePath, sourceParameters);
         var (destParent, destName) = ResolveParentDirectory(destPath);
 
         if (destParent.Contains(destName))
