@@ -21,9 +21,9 @@ namespace Dalrazo.Box.Drivers
 
         public VirtualMountDriver(DirectoryObject root)
         {
-            this._root = root;
+            _root = root;
             // Metadata lookups are keyed on the root's base path, which is captured once here.
-            this._basePath = root.BasePath;
+            _basePath = root.BasePath;
         }
 
         public Task UploadFileAsync(string path, PathParameters parameters, Stream content,
@@ -92,7 +92,7 @@ namespace Dalrazo.Box.Drivers
             throw new NotSupportedException("Cannot move in virtual mount.");
         }
 
-        public Task CopyObjectAsync(string sourcePath, PathParameters sourceParametes, string destPath, PathParameters destParameters, CancellationToken cancellationToken)
+        public Task CopyObjectAsync(string sourcePath, PathParameters sourceParameters, string destPath, PathParameters destParameters, CancellationToken cancellationToken)
         {
             throw new NotSupportedException("Cannot copy in virtual mount.");
         }
@@ -162,10 +162,10 @@ namespace Dalrazo.Box.Drivers
                 // are two folders; the first one seen of a name wins.
                 var seen = new HashSet<string>(StringComparer.Ordinal);
 
-                foreach (var mp in _mountPoints)
+                foreach (var mountPoint in _mountPoints)
                 {
                     // Does the current path exist under one of the mount definitions?
-                    if (mp.PathPattern.TryMatchParent(_basePath, out _, out _, out var rest))
+                    if (mountPoint.PathPattern.TryMatchParent(_basePath, out _, out _, out var rest))
                     {
                         // rest = "/documents/report.txt" | "/stuff/[userId]/file.txt"
                         var firstSegment = VirtualPath.FirstSegment(rest); // "documents" | "stuff"
@@ -175,21 +175,21 @@ namespace Dalrazo.Box.Drivers
                             if (IsParameterSegment(firstSegment, out var paramName))
                             {
                                 // Use every discoverer that handles this name
-                                foreach (var (_, discoverer) in mp.ParameterDiscoverers)
+                                foreach (var (_, discoverer) in mountPoint.ParameterDiscoverers)
                                 {
                                     // Each discoverer gives all of its values, and offset and
                                     // limit are applied once, to the merged list below.
                                     // PathParameters.Empty is passed, so earlier parameter values
                                     // in the path are not supplied.
                                     var discovered = (await discoverer.DiscoverValuesAsync(paramName, _basePath, PathParameters.Empty, 0, int.MaxValue, cancellationToken)).Items;
-                                    foreach (var val in discovered)
+                                    foreach (var value in discovered)
                                     {
-                                        if (seen.Add(val))
+                                        if (seen.Add(value))
                                         {
                                             // Each discovered value becomes a directory path that
                                             // is resolved again against every mount point.
-                                            var dirObj = new DirectoryObject(VirtualPath.Combine(_basePath, "/" + val), _mountPoints);
-                                            children.Add((val, dirObj));
+                                            var dirObj = new DirectoryObject(VirtualPath.Combine(_basePath, "/" + value), _mountPoints);
+                                            children.Add((value, dirObj));
                                         }
                                     }
                                 }
