@@ -44,7 +44,7 @@ namespace Dalrazo.Box.Drivers
             // The multipart field must be named "file", and only the last path segment is sent as
             // the file name. The StreamContent is disposed along with the multipart content, so
             // the caller's stream is disposed once the request is done.
-            multipart.Add(new StreamContent(content), "file", Dalrazo.Box.VirtualPath.FileName(path));
+            multipart.Add(new StreamContent(content), "file", VirtualPath.FileName(path));
             var response = await _http.PostAsync(url, multipart, cancellationToken);
 
             response.EnsureSuccessStatusCode();
@@ -60,7 +60,7 @@ namespace Dalrazo.Box.Drivers
             // produce URL-safe text.
             var url = $"{_baseUrl}/files/chunks?path={EscapePath(path)}&chunkInfo="+uploadInfo.ToQueryString();
             using var multipart = new MultipartFormDataContent();
-            multipart.Add(new StreamContent(content), "file", Dalrazo.Box.VirtualPath.FileName(path));
+            multipart.Add(new StreamContent(content), "file", VirtualPath.FileName(path));
             var response = await _http.PostAsync(url, multipart, cancellationToken);
             response.EnsureSuccessStatusCode();
 
@@ -393,8 +393,7 @@ namespace Dalrazo.Box.Drivers
                 // If the body is JSON null, json.Metadata throws NullReferenceException. If the
                 // metadata field is absent, the metadata holder gets null, and later lookups on it
                 // throw.
-                var metadata = new RemoteRestFileSystemMetadata(json.Metadata);
-                return metadata;
+                return new RemoteRestFileSystemMetadata(json.Metadata);
             }
 
             /// <summary>
