@@ -287,7 +287,7 @@ public class InMemoryPrincipalsService : IPrincipalsService
         if (_userGroups.TryGetValue(userId, out var groupIds))
         {
             // Throws NotFoundException if a stored group id's group has been deleted.
-            var groups = new IPrincipal[groupIds.Count()];
+            var groups = new IPrincipal[groupIds.Count];
             for (var i = 0; i < groupIds.Count; i++)
             {
                 groups[i] = await GetGroupAsync(groupIds.ElementAt(i), cancellationToken);
