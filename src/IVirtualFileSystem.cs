@@ -54,11 +54,11 @@ public interface IVirtualFileSystem
     /// <summary>Uploads a file chunk or starts/completes a chunked upload.</summary>
     /// <param name="path">Path to the file, relative to the root of the virtual file system.</param>
     /// <param name="content">Stream providing bytes of the chunk. Must contain exactly the number of bytes indicated by <paramref name="uploadInfo"/>.</param>
-    /// <param name="uploadInfo">Chunked upload state. Set <see cref="ChunkedUploadInfo.Reference"/> null to start a new upload.
-    /// On final chunk (IsLast = true), <see cref="ChunkedUploadInfo.Checksum"/> is checked if it is not null or an empty string.
+    /// <param name="uploadInfo">Chunked upload state. Set <see cref="ChunkedUploadInfo.UploadId"/> null to start a new upload.
+    /// On final chunk (Done = true), <see cref="ChunkedUploadInfo.FileChecksum"/> is checked if it is not null or an empty string.
     /// The validity of the checksum has to be verified according to the checksum provided during the start of the upload.</param>
     /// <param name="cancellationToken">A token to cancel the operation.</param>
-    /// <returns>Returns <see cref="ChunkedUploadInfo"/> for requesting the next chunk. If <see cref="ChunkedUploadInfo.IsLast"/> is true,
+    /// <returns>Returns <see cref="ChunkedUploadResult"/> for requesting the next chunk. If <see cref="ChunkedUploadResult.Done"/> is true,
     /// the file has been fully uploaded and no further chunk upload is needed.</returns>
     Task<ChunkedUploadResult> UploadFileChunkAsync(string path, Stream content, ChunkedUploadInfo uploadInfo, CancellationToken cancellationToken = default);
 

@@ -44,7 +44,7 @@ public interface IPrincipalsService
     /// <summary>Retrieves a user by ID.</summary>
     /// <param name="id">Identifier of the user to retrieve.</param>
     /// <param name="cancellationToken">Cancellation token.</param>
-    /// <exception cref="Dalrazo.Box.ItemNotFoundException">Thrown when the user with the specified ID does not exist.</exception>
+    /// <exception cref="Dalrazo.Box.Exceptions.NotFoundException">Thrown when the user with the specified ID does not exist.</exception>
     Task<IUser> GetUserAsync(string id, CancellationToken cancellationToken = default);
 
     /// <summary>Lists all users, paginated.</summary>
@@ -65,19 +65,19 @@ public interface IPrincipalsService
     /// <param name="email">New email address of the user.</param>
     /// <param name="name">New name of the user.</param>
     /// <param name="cancellationToken">Cancellation token.</param>
-    /// <exception cref="Dalrazo.Box.ItemNotFoundException">Thrown when the user with the specified ID does not exist.</exception>
+    /// <exception cref="Dalrazo.Box.Exceptions.NotFoundException">Thrown when the user with the specified ID does not exist.</exception>
     Task UpdateUserAsync(string id, string email, string name, CancellationToken cancellationToken = default);
 
     /// <summary>Deletes a user.</summary>
     /// <param name="id">Identifier of the user to delete.</param>
     /// <param name="cancellationToken">Cancellation token.</param>
-    /// <exception cref="Dalrazo.Box.ItemNotFoundException">Thrown when the user with the specified ID does not exist.</exception>
+    /// <exception cref="Dalrazo.Box.Exceptions.NotFoundException">Thrown when the user with the specified ID does not exist.</exception>
     Task DeleteUserAsync(string id, CancellationToken cancellationToken = default);
 
     /// <summary>Retrieves a group by ID.</summary>
     /// <param name="id">Identifier of the group to retrieve.</param>
     /// <param name="cancellationToken">Cancellation token.</param>
-    /// <exception cref="Dalrazo.Box.ItemNotFoundException">Thrown when the group with the specified ID does not exist.</exception>
+    /// <exception cref="Dalrazo.Box.Exceptions.NotFoundException">Thrown when the group with the specified ID does not exist.</exception>
     Task<IPrincipal> GetGroupAsync(string id, CancellationToken cancellationToken = default);
 
     /// <summary>Lists all groups, paginated.</summary>
@@ -90,20 +90,20 @@ public interface IPrincipalsService
     /// <param name="id">Identifier of the group to add.</param>
     /// <param name="name">Name of the group to add.</param>
     /// <param name="cancellationToken">Cancellation token.</param>
-    /// <exception cref="Dalrazo.Box.ItemAlreadyExistsExcception">Thrown when a group with the specified ID already exists.</exception>
+    /// <exception cref="Dalrazo.Box.Exceptions.ConflictException">Thrown when a group with the specified ID already exists.</exception>
     Task AddGroupAsync(string id, string name, CancellationToken cancellationToken = default);
 
     /// <summary>Updates a group's name.</summary>
     /// <param name="id">Identifier of the group to update.</param>
     /// <param name="name">New name of the group.</param>
     /// <param name="cancellationToken">Cancellation token.</param>
-    /// <exception cref="Dalrazo.Box.ItemNotFoundException">Thrown when the group with the specified ID does not exist.</exception>
+    /// <exception cref="Dalrazo.Box.Exceptions.NotFoundException">Thrown when the group with the specified ID does not exist.</exception>
     Task UpdateGroupAsync(string id, string name, CancellationToken cancellationToken = default);
 
     /// <summary>Deletes a group.</summary>
     /// <param name="id">Identifier of the group to delete.</param>
     /// <param name="cancellationToken">Cancellation token.</param>
-    /// <exception cref="Dalrazo.Box.ItemNotFoundException">Thrown when the group with the specified ID does not exist.</exception>
+    /// <exception cref="Dalrazo.Box.Exceptions.NotFoundException">Thrown when the group with the specified ID does not exist.</exception>
     Task DeleteGroupAsync(string id, CancellationToken cancellationToken = default);
 
     /// <summary>Gets all groups the user with the specified ID belongs to.
@@ -117,21 +117,21 @@ public interface IPrincipalsService
     /// <param name="offset">How many groups to skip.</param>
     /// <param name="limit">How many groups to take after skipping.</param>
     /// <param name="cancellationToken">Cancellation token.</param>
-    /// <exception cref="Dalrazo.Box.ItemNotFoundException">Thrown when the user with the specified ID does not exist.</exception>
+    /// <exception cref="Dalrazo.Box.Exceptions.NotFoundException">Thrown when the user with the specified ID does not exist.</exception>
     Task<Page<IPrincipal>> ListUserGroupsAsync(string id, int offset, int limit, CancellationToken cancellationToken = default);
 
     /// <summary>Adds the user to the specified group.</summary>
     /// <param name="userId">Identifier of the user whose groups are to be modified.</param>
     /// <param name="groupId">Identifier of the group to add the user to.</param>
     /// <param name="cancellationToken">Cancellation token.</param>
-    /// <exception cref="Dalrazo.Box.ItemNotFoundException">Thrown when neither the user with the specified ID nor the group with the specified ID exists.</exception>
+    /// <exception cref="Dalrazo.Box.Exceptions.NotFoundException">Thrown when neither the user with the specified ID nor the group with the specified ID exists.</exception>
     Task AddUserToGroupAsync(string userId, string groupId, CancellationToken cancellationToken = default);
 
     /// <summary>Removes the user from the specified group.</summary>
     /// <param name="userId">Identifier of the user whose groups are to be modified.</param>
     /// <param name="groupId">Identifier of the group to remove the user from.</param>
     /// <param name="cancellationToken">Cancellation token.</param>
-    /// <exception cref="Dalrazo.Box.ItemNotFoundException">Thrown when neither the user with the specified ID nor the group with the specified ID exists.</exception>
+    /// <exception cref="Dalrazo.Box.Exceptions.NotFoundException">Thrown when neither the user with the specified ID nor the group with the specified ID exists.</exception>
     Task RemoveUserFromGroupAsync(string userId, string groupId, CancellationToken cancellationToken = default);
 
     /// <summary>Searches for groups whose name contains the specified string, paginated.</summary>

@@ -121,7 +121,7 @@ public interface ILocalFileSystemService
     /// </summary>
     /// <param name="path">The path to the directory to search.</param>
     /// <param name="searchPattern">The search string to match against the names of files in the path.</param>
-    /// <returns>An <see cref="IEnumerable&lt;string&gt;"/> of the files in the directory specified by <paramref name="path"/> and that match the specified search pattern.</returns>
+    /// <returns>An <see cref="IEnumerable{T}"/> of the files in the directory specified by <paramref name="path"/> and that match the specified search pattern.</returns>
     IEnumerable<string> EnumerateFiles(string path, string searchPattern = "*");
 
     /// <summary>
@@ -130,7 +130,7 @@ public interface ILocalFileSystemService
     /// </summary>
     /// <param name="path">The path to the directory to search.</param>
     /// <param name="searchPattern">The search string to match against the names of directories in the path.</param>
-    /// <returns>An <see cref="IEnumerable&lt;string&gt;"/> of the directories in the directory specified by <paramref name="path"/> and that match the specified search pattern.</returns>
+    /// <returns>An <see cref="IEnumerable{T}"/> of the directories in the directory specified by <paramref name="path"/> and that match the specified search pattern.</returns>
     IEnumerable<string> EnumerateDirectories(string path, string searchPattern = "*");
 
     /// <summary>

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace Dalrazo.Box.Drivers.Metadata;
 
 /// <summary>
-/// Represents a metadata associated to a <see cref="DriverObjectMetadataService"/>.
+/// Represents a metadata associated to a <see cref="IMetadataService"/>.
 /// </summary>
 public interface IMetadata
 {
@@ -17,14 +17,14 @@ public interface IMetadata
     /// <summary>Retrieves the value of the metadata entry with the specified key.</summary>
     /// <param name="key">Identifier of the metadata entry.</param>
     /// <param name="cancellationToken">Cancellation token.</param>
-    /// <exception cref="ItemNotFoundException">Thrown when no metadata with the specified key exists.</exception>
+    /// <exception cref="Dalrazo.Box.Exceptions.NotFoundException">Thrown when no metadata with the specified key exists.</exception>
     Task<object> GetMetadataValueAsync(string key, CancellationToken cancellationToken = default);
 
     /// <summary>Retrieves the value of the metadata entry with the specified key, cast to the expected type.</summary>
     /// <typeparam name="TValue">Expected type of the value. The value is cast to this type before being returned.</typeparam>
     /// <param name="key">Identifier of the metadata entry.</param>
     /// <param name="cancellationToken">Cancellation token.</param>
-    /// <exception cref="ItemNotFoundException">Thrown when no metadata with the specified key exists.</exception>
+    /// <exception cref="Dalrazo.Box.Exceptions.NotFoundException">Thrown when no metadata with the specified key exists.</exception>
     Task<TValue> GetMetadataValueAsync<TValue>(string key, CancellationToken cancellationToken = default);
 
     /// <summary>Sets the value of the metadata entry with the specified key. If the entry already exists, its value is overwritten; otherwise a new entry is created.</summary>
