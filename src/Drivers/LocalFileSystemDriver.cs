@@ -491,9 +491,8 @@ public partial class LocalFileSystemDriver : IDriver
             if (!_localFileSystemService.FileExists(_fullPath))
                 throw new NotFoundException("File not found.");
 
-            var fs = _localFileSystemService.OpenFileStream(_fullPath, FileMode.Open, FileAccess.Read,
+            return _localFileSystemService.OpenFileStream(_fullPath, FileMode.Open, FileAccess.Read,
                 FileShare.None);
-            return fs;
         }
 
         public Task<long> GetSizeAsync(CancellationToken cancellationToken)
